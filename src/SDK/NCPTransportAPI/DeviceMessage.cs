@@ -1,0 +1,6 @@
+namespace NCPTransportAPI
+{
+	public class DeviceMessage
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace NCPTransportAPI
+{
+	public enum MessageGroup : byte
+	{
+	}
+}

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using DigitizerTools.Common;
 using NCPTransport;
 using NCPTransportAPI;
-using TelmetryInfra;
 
 namespace ToolboxOne.Digitizer.TestsInfra
 {
@@ -35,7 +34,7 @@ namespace ToolboxOne.Digitizer.TestsInfra
 		private readonly Queue<(NcpMessageKeyStruct, byte[])> mOutputPayloadsQueue = new Queue<(NcpMessageKeyStruct,
 			byte[])>();
 
-		public DigitizerTestTransport() : base((UnsolicitedMessageCallback) null, (HostTelemetryClient) null, (HeatReportDelegate) null)
+		public DigitizerTestTransport() : base(null, null, null)
 		{
 		}
 

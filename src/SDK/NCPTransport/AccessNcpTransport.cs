@@ -10,7 +10,7 @@ namespace NCPTransport
 	public abstract class AccessNcpTransport
 	{
 		protected bool _isConnected;
-		protected byte _numberOfLffEntries;
+		protected byte _deviceIndex;
 
 		protected AccessNcpTransport(UnsolicitedMessageCallback unsolicitedMessageCallback,
 			HostTelemetryClient telemetryClient, HeatReportDelegate heatReportDelegate)

@@ -40,7 +40,7 @@ namespace ToolboxOne.Digitizer.TestsInfra
 
 		public void SetDeviceIndex(byte deviceIndex)
 		{
-			_numberOfLffEntries = deviceIndex;
+			_deviceIndex = deviceIndex;
 		}
 
 
